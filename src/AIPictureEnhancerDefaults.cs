@@ -8,6 +8,7 @@ public static class AIPictureEnhancerDefaults
     public const string BackupFolder = "AIPictureEnhancer_Old";
     public const string PreviewFolder = "AIPictureEnhancer_Preview";
     public const string ProductPageUrl = "https://www.melvevo.example/aipictureenhancer";
+    public const string LicenseServerUrl = "https://www.melvevo.example/api/licence";
     public const string DocumentationUrl = "https://www.melvevo.example/documentation-aipictureenhancer";
 
     /// <summary>

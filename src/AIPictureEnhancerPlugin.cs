@@ -1,7 +1,9 @@
+using MelveVo.Plugin.Misc.AIPictureEnhancer.Api.Claid;
 using MelveVo.Plugin.Misc.AIPictureEnhancer.Components;
 using MelveVo.Plugin.Misc.AIPictureEnhancer.Domain;
 using MelveVo.Plugin.Misc.AIPictureEnhancer.Logger;
 using MelveVo.Plugin.Misc.AIPictureEnhancer.Services;
+using Nop.Core;
 using Nop.Core.Configuration;
 using Nop.Core.Domain.Cms;
 using Nop.Core.Infrastructure;
@@ -44,13 +46,13 @@ public class AIPictureEnhancerPlugin(
             CloudflareApiTokenEncrypted = string.Empty,
             CloudflareEnhanceDetails = true,
             ClaidApiKeyEncrypted = string.Empty,
-            ClaidDecompress = ClaidDecompress.auto,
+            ClaidDecompress = ClaidProvider.DecompressAuto,
             ClaidPolish = true,
             ClaidHdr = 0,
             ClaidSharpness = 0,
             TopazApiKeyEncrypted = string.Empty,
             TopazMethod = TopazMethod.Sharpen,
-            TopazModel = TopazModel.autoMaxTooltip,
+            TopazModel = string.Empty,
             showDebugInfo = false,
             SerialNumber = string.Empty,
             Version = 100
@@ -59,7 +61,7 @@ public class AIPictureEnhancerPlugin(
 
     public override string GetConfigurationPageUrl()
     {
-        return _webHelper.GetStoreLocation() + "Admin/MelveVo.AIPictureEnhancer/Configure";
+        return _webHelper.GetStoreLocation() + "Admin/AIPictureEnhancerSettings/Configure";
     }
 
     public Task<IList<string>> GetWidgetZonesAsync()

@@ -22,7 +22,7 @@ public abstract class BaseEnhancementProvider : IPictureEnhancementProvider
     /// <summary>
     /// Writes log entries.
     /// </summary>
-    protected readonly FNSLogger _fnsLogger;
+    protected readonly ZENDATRALogger _fnsLogger;
 
     /// <summary>
     /// Creates the pooled HTTP client.
@@ -36,7 +36,7 @@ public abstract class BaseEnhancementProvider : IPictureEnhancementProvider
     /// <summary>
     /// Called by the plugin's constructor.
     /// </summary>
-    protected BaseEnhancementProvider(ApiKeyProtector apiKeyProtector, FNSLogger fnsLogger, IHttpClientFactory httpClientFactory)
+    protected BaseEnhancementProvider(ApiKeyProtector apiKeyProtector, ZENDATRALogger fnsLogger, IHttpClientFactory httpClientFactory)
     {
         _apiKeyProtector = apiKeyProtector;
         _fnsLogger = fnsLogger;
@@ -155,7 +155,7 @@ public abstract class BaseEnhancementProvider : IPictureEnhancementProvider
     /// </summary>
     protected async Task<string> SendAsync(HttpRequestMessage request, AIPictureEnhancerSettings settings, string? secret, CancellationToken cancellationToken)
     {
-        var client = _httpClientFactory.CreateClient(Infrastructure.AppDefaults.HttpClientName);
+        var client = _httpClientFactory.CreateClient(AIPictureEnhancerDefaults.ApiHttpClientName);
 
         // These calls block on the provider, slowly. Cancellation comes from the caller's token -- the
         // HttpClient must not impose a second, independent clock on top of that one.
@@ -165,7 +165,7 @@ public abstract class BaseEnhancementProvider : IPictureEnhancementProvider
         // below -- without it, ReadAsStringAsync could be handed an arbitrarily large response.
         client.MaxResponseContentBufferSize = 209715200L;
 
-        request.Headers.UserAgent.ParseAdd(Infrastructure.AppDefaults.UserAgent);
+        request.Headers.UserAgent.ParseAdd(AIPictureEnhancerDefaults.UserAgent);
 
         var stopwatch = Stopwatch.StartNew();
         var path = request.RequestUri?.AbsolutePath;
@@ -243,7 +243,7 @@ public abstract class BaseEnhancementProvider : IPictureEnhancementProvider
         if (!string.IsNullOrEmpty(url) && url.StartsWith("data:", StringComparison.OrdinalIgnoreCase))
             return DecodeDataUrl(url);
 
-        var client = _httpClientFactory.CreateClient(Infrastructure.AppDefaults.DownloadClientName);
+        var client = _httpClientFactory.CreateClient(AIPictureEnhancerDefaults.DownloadHttpClientName);
         client.Timeout = Timeout.InfiniteTimeSpan;
 
         var stopwatch = Stopwatch.StartNew();
@@ -269,7 +269,7 @@ public abstract class BaseEnhancementProvider : IPictureEnhancementProvider
                 // Disposed at the end of each turn of this loop, not at the end of the method: every
                 // redirect gets a fresh request.
                 using var request = new HttpRequestMessage(HttpMethod.Get, uri);
-                request.Headers.UserAgent.ParseAdd(Infrastructure.AppDefaults.UserAgent);
+                request.Headers.UserAgent.ParseAdd(AIPictureEnhancerDefaults.UserAgent);
 
                 using var response = await client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
 

@@ -71,7 +71,7 @@ namespace MelveVo.Plugin.Misc.AIPictureEnhancer.Components
                 if (await _workContext.GetCurrentVendorAsync() != null)
                     return Content(string.Empty);
 
-                if (!await _permissionService.AuthorizeAsync(MelveVo.Plugin.Misc.AIPictureEnhancer.Services.AIPictureCopyPermissionProvider.PictureCopyPermission))
+                if (!await _permissionService.AuthorizeAsync(StandardPermission.Catalog.PRODUCTS_CREATE_EDIT_DELETE))
                     return Content(string.Empty);
 
                 var settings = await _enhanceService.LoadSettingsAsync();
@@ -82,7 +82,7 @@ namespace MelveVo.Plugin.Misc.AIPictureEnhancer.Components
                     ProductId = productModel.Id
                 }, settings, "ai-picture-enhancer-picture-finder-box");
 
-                ViewBag.HasPageBackground = await _genericAttributeService.GetAttributeAsync<bool>(await _workContext.GetCurrentCustomerAsync(), NpWebDefaults.HasThemePageBackgroundAttribute);
+                ViewBag.HasPageBackground = await _genericAttributeService.GetAttributeAsync<bool>(await _workContext.GetCurrentCustomerAsync(), AIPictureEnhancerDefaults.HideProductCardAttribute);
 
                 return await base.ViewAsync("~/Plugins/MelveVo.Misc.AIPictureEnhancer/Views/Product/Create.cshtml", model);
             }

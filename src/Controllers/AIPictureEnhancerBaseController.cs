@@ -4,11 +4,9 @@ using Microsoft.AspNetCore.Mvc.Filters;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Primitives;
 using Nop.Core;
-using Nop.Core.Domain.Messages;
 using Nop.Data;
 using Nop.Services.Configuration;
 using Nop.Services.Localization;
-using Nop.Services.Logging;
 using Nop.Services.Messages;
 using Nop.Web.Areas.Admin.Controllers;
 using Nop.Web.Framework.Mvc.Filters;
@@ -43,7 +41,7 @@ public abstract class AIPictureEnhancerBaseController : BaseAdminController
 
     protected static string GetViewName(string viewName)
     {
-        return "~/Plugins/Misc.AIPictureEnhancer/Areas/Admin/Views/" + viewName + ".cshtml";
+        return "~/Plugins/MelveVo.Misc.AIPictureEnhancer/Areas/Admin/Views/" + viewName + ".cshtml";
     }  
 
     protected async Task<string> T(string key, params object[] args)

@@ -14,6 +14,7 @@ using Nop.Core.Infrastructure;
 using Nop.Services.Configuration;
 using Nop.Services.Localization;
 using Nop.Services.Messages;
+using Nop.Services.Security;
 using Nop.Web.Framework;
 using Nop.Web.Framework.Controllers;
 using Nop.Web.Framework.Mvc.Filters;
@@ -92,7 +93,7 @@ namespace MelveVo.Plugin.Misc.AIPictureEnhancer.Controllers
         {
             settings.Enabled = model.Enabled;
             settings.Provider = Enum.IsDefined(typeof(EnhanceProvider), model.ProviderId)
-                ? model.ProviderId
+                ? (EnhanceProvider)model.ProviderId
                 : EnhanceProvider.Cloudflare;
 
             settings.JpegQuality = Math.Clamp(model.JpegQuality, 40, 100);
@@ -119,8 +120,8 @@ namespace MelveVo.Plugin.Misc.AIPictureEnhancer.Controllers
             if (!string.IsNullOrWhiteSpace(model.TopazApiKey))
                 settings.TopazApiKeyEncrypted = ApiKeyProtector.Encrypt(model.TopazApiKey.Trim());
             settings.TopazMethod = Enum.IsDefined(typeof(TopazMethod), model.TopazMethodId)
-                ? model.TopazMethodId
-                : TopazMethod.ImageEnhance;
+                ? (TopazMethod)model.TopazMethodId
+                : TopazMethod.Sharpen;
             settings.TopazModel = CommonHelper.EnsureMaximumLength(model.TopazModel?.Trim() ?? string.Empty, 100);
 
             settings.showDebugInfo = model.showDebugInfo;

@@ -1,4 +1,5 @@
 using MelveVo.Plugin.Misc.AIPictureEnhancer.Api;
+using MelveVo.Plugin.Misc.AIPictureEnhancer.Api.Claid;
 using MelveVo.Plugin.Misc.AIPictureEnhancer.Api.Topaz;
 using MelveVo.Plugin.Misc.AIPictureEnhancer.Constants;
 using MelveVo.Plugin.Misc.AIPictureEnhancer.Domain;
@@ -104,7 +105,7 @@ public class AIPictureEnhancerModelFactory
 
         searchModel.HideSearchBlock = searchModel.ProductId == 0
             && searchModel.SelectedProductCount == 0
-            && await _genericAttributeService.GetAttributeAsync<bool>(await _workContext.GetCurrentCustomerAsync(), NopCustomerDefaults.HideSearchBlockAttribute);
+            && await _genericAttributeService.GetAttributeAsync<bool>(await _workContext.GetCurrentCustomerAsync(), AIPictureEnhancerDefaults.HideSearchBlockAttribute);
         if (searchModel.ProductId > 0)
         {
             searchModel.SetGridPageSize(50, PictureLocaleKeys.ProductPageSize);
@@ -397,7 +398,7 @@ public class AIPictureEnhancerModelFactory
             CloudflareEnhanceDetails = settings.CloudflareEnhanceDetails,
             ClaidKeyState = _apiKeyProtector.GetKeyState(settings.ClaidApiKeyEncrypted),
             ClaidDecompress = string.IsNullOrEmpty(settings.ClaidDecompress)
-                ? ClaidClient.DecompressNone
+                ? ClaidProvider.DecompressNone
                 : settings.ClaidDecompress,
             ClaidPolish = settings.ClaidPolish,
             ClaidHdr = settings.ClaidHdr,
@@ -417,7 +418,7 @@ public class AIPictureEnhancerModelFactory
         model.AvailableProviders = await PrepareEnumSelectListAsync<EnhanceProvider>(model.ProviderId);
         model.AvailableTopazMethods = await PrepareEnumSelectListAsync<TopazMethod>(model.TopazMethodId);
 
-        foreach (var value in new[] { ClaidClient.DecompressNone, ClaidClient.DecompressAuto, ClaidClient.DecompressNormal, ClaidClient.DecompressStrong })
+        foreach (var value in new[] { ClaidProvider.DecompressNone, ClaidProvider.DecompressAuto, ClaidProvider.DecompressNormal, ClaidProvider.DecompressStrong })
         {
             model.AvailableDecompress.Add(new SelectListItem(await GetResourceSafeAsync(PictureLocaleKeys.DecompressPrefix + value), value, value == model.ClaidDecompress));
         }

@@ -49,8 +49,8 @@ public class AdminMenuCreatedEventConsumer : IConsumer<AdminMenuCreatedEvent>
         }
 
         // Zonder toegang verder niets tonen.
-        bool canEnhance = await _permissionService.AuthorizeAsync(Constants.AIPictureEnhancer.EnhancePermission);
-        bool canConfigure = await _permissionService.AuthorizeAsync(Constants.AIPictureEnhancer.ConfigurePermission);
+        bool canEnhance = await _permissionService.AuthorizeAsync(StandardPermission.Catalog.PRODUCTS_CREATE_EDIT_DELETE);
+        bool canConfigure = await _permissionService.AuthorizeAsync(StandardPermission.Configuration.MANAGE_PLUGINS);
 
         if (!canEnhance && !canConfigure)
         {
@@ -89,12 +89,12 @@ public class AdminMenuCreatedEventConsumer : IConsumer<AdminMenuCreatedEvent>
 
         if (canEnhance)
         {
-            pluginMenuItem.ChildNodes.Add(await BuildItemAsync("Enhance", "/Admin/MelveVo.AIPictureEnhancer/Enhance", "MelveVo.AIPictureEnhancer.Enhance"));
+            pluginMenuItem.ChildNodes.Add(await BuildItemAsync("Enhance", "/Admin/AIPictureEnhancer/List", "MelveVo.AIPictureEnhancer.Enhance"));
         }
 
         if (canConfigure)
         {
-            pluginMenuItem.ChildNodes.Add(await BuildItemAsync("Settings", "/Admin/MelveVo.AIPictureEnhancer/Settings", "MelveVo.AIPictureEnhancer.Settings"));
+            pluginMenuItem.ChildNodes.Add(await BuildItemAsync("Settings", "/Admin/AIPictureEnhancerSettings/Configure", "MelveVo.AIPictureEnhancer.Settings"));
         }
     }
 }

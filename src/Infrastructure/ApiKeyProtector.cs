@@ -3,6 +3,14 @@ using Nop.Services.Security;
 
 namespace MelveVo.Plugin.Misc.AIPictureEnhancer.Infrastructure;
 
+// De waarden die ApiKeyProtector.GetKeyState teruggeeft.
+public static class KeyState
+{
+    public const int NotSet = 0;
+    public const int Readable = 1;
+    public const int Broken = 2;
+}
+
 // Bewaart API-keys versleuteld via de versleutelingsdienst van nopCommerce.
 public class ApiKeyProtector
 {

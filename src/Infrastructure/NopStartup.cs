@@ -22,11 +22,11 @@ public class NopStartup : INopStartup
     {
         // ---- HTTP clients ------------------------------------------------
         // Provider-API's lopen via de in nopCommerce ingestelde proxy, indien aanwezig.
-        services.AddHttpClient(Constants.Http.ProviderClientName)
+        services.AddHttpClient(AIPictureEnhancerDefaults.ApiHttpClientName)
             .ConfigurePrimaryHttpMessageHandler(provider => CreateProxyHttpHandler(provider.GetService<ProxySettings>()));
 
         // Bron- en doel-URL's: zonder proxy alleen verbindingen naar publieke adressen.
-        services.AddHttpClient(Constants.Http.FileClientName)
+        services.AddHttpClient(AIPictureEnhancerDefaults.DownloadHttpClientName)
             .ConfigurePrimaryHttpMessageHandler(provider => CreateHttpHandler(provider.GetService<ProxySettings>()));
 
         // ---- Beveiliging -------------------------------------------------
@@ -45,7 +45,7 @@ public class NopStartup : INopStartup
         services.AddScoped<AIPictureEnhancerModelFactory>();
         services.AddScoped<TestDataPlugin>();
 
-        services.AddScoped<FNSLogger>(_ => new FNSLogger(true));
+        services.AddScoped<ZENDATRALogger>(_ => new ZENDATRALogger(true));
     }
 
     // Met een ingestelde of actieve systeemproxy de proxy-handler; anders een

@@ -13,7 +13,7 @@ namespace MelveVo.Plugin.Misc.AIPictureEnhancer.Services;
 public class PictureFileStore
 {
     private static readonly Regex PreviewNamePattern = new(
-        @"^(\d+)(?:_([0-9a-f]{64}))?\.[A-Za-z0-9]+$",
+        @"^(\d+)(?:_([0-9a-f]{8}))?\.[A-Za-z0-9]+$",
         RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     private readonly INopFileProvider _fileProvider;
@@ -153,7 +153,7 @@ public class PictureFileStore
 
     private static string FormatExtension(ImageFormat format)
     {
-        return "." + ImageFormatDetector.GetExtension(format);
+        return ImageFormatDetector.GetExtension(format);
     }
 
     private static async Task WriteVerifiedAsync(string path, byte[] data)

@@ -20,6 +20,15 @@ public class ClaidProvider : BaseEnhancementProvider
 {
     private const string UploadUrl = "https://api.claid.ai/v1/image/edit/upload";
 
+    #region Decompress values
+
+    public const string DecompressNone = "off";
+    public const string DecompressAuto = "auto";
+    public const string DecompressNormal = "medium";
+    public const string DecompressStrong = "strong";
+
+    #endregion
+
     private readonly ISkiaImageService _skiaImageService;
 
     public ClaidProvider(ApiKeyProtector apiKeyProtector, ZENDATRALogger zendatraLogger, IHttpClientFactory httpClientFactory,

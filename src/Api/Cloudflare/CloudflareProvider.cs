@@ -15,7 +15,7 @@ public class CloudflareProvider : BaseEnhancementProvider
     private const string ModelPath = "pruna/p-image-upscale";
     private const int MaxMegapixels = 64;
 
-    public CloudflareProvider(ApiKeyProtector apiKeyProtector, FNSLogger fnsLogger, IHttpClientFactory httpClientFactory)
+    public CloudflareProvider(ApiKeyProtector apiKeyProtector, ZENDATRALogger fnsLogger, IHttpClientFactory httpClientFactory)
         : base(apiKeyProtector, fnsLogger, httpClientFactory)
     {
     }
