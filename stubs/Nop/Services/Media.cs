@@ -236,7 +236,6 @@ public class PictureService(IRepository<Picture> pictureRepository, INopFileProv
             return null;
 
         var oldPath = await GetPictureLocalPathAsync(picture.Id, picture.MimeType);
-        await _thumbService.DeletePictureThumbsAsync(picture);
 
         picture.MimeType = CommonHelper.EnsureMaximumLength(mimeType, 20);
         picture.SeoFilename = CommonHelper.EnsureMaximumLength(seoFilename, 100);
