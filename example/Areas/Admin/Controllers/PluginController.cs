@@ -38,18 +38,20 @@ public class PluginController(PluginsInfo pluginsInfo, INotificationService noti
         return View(rows);
     }
 
-    [HttpPost]
-    [CheckPermission(StandardPermission.Configuration.MANAGE_PLUGINS)]
-    public async Task<IActionResult> Install(string systemName)
+    /// <summary>
+    /// Installs or uninstalls the plug-in and records its new state
+    /// </summary>
+    private async Task<IActionResult> SetInstalledAsync(string systemName, bool install)
     {
         var descriptor = Find(systemName);
-        if (descriptor is { Installed: false })
+        if (descriptor is not null && descriptor.Installed != install)
         {
             try
             {
-                await NopHost.CreatePlugin(HttpContext.RequestServices, descriptor).InstallAsync();
-                _pluginsInfo.SetInstalled(descriptor, true);
-                _notificationService.SuccessNotification($"The plugin '{descriptor.FriendlyName}' has been installed.");
+                var plugin = NopHost.CreatePlugin(HttpContext.RequestServices, descriptor);
+                await (install ? plugin.InstallAsync() : plugin.UninstallAsync());
+                _pluginsInfo.SetInstalled(descriptor, install);
+                _notificationService.SuccessNotification($"The plugin '{descriptor.FriendlyName}' has been {(install ? "installed" : "uninstalled")}.");
             }
             catch (Exception exception)
             {
@@ -62,23 +64,9 @@ public class PluginController(PluginsInfo pluginsInfo, INotificationService noti
 
     [HttpPost]
     [CheckPermission(StandardPermission.Configuration.MANAGE_PLUGINS)]
-    public async Task<IActionResult> Uninstall(string systemName)
-    {
-        var descriptor = Find(systemName);
-        if (descriptor is { Installed: true })
-        {
-            try
-            {
-                await NopHost.CreatePlugin(HttpContext.RequestServices, descriptor).UninstallAsync();
-                _pluginsInfo.SetInstalled(descriptor, false);
-                _notificationService.SuccessNotification($"The plugin '{descriptor.FriendlyName}' has been uninstalled.");
-            }
-            catch (Exception exception)
-            {
-                await _notificationService.ErrorNotificationAsync(exception);
-            }
-        }
+    public Task<IActionResult> Install(string systemName) => SetInstalledAsync(systemName, true);
 
-        return RedirectToAction(nameof(List));
-    }
+    [HttpPost]
+    [CheckPermission(StandardPermission.Configuration.MANAGE_PLUGINS)]
+    public Task<IActionResult> Uninstall(string systemName) => SetInstalledAsync(systemName, false);
 }
