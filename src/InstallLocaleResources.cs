@@ -30,7 +30,6 @@ public static class InstallLocaleResources
         [SettingsPrefix + "Settings.KeyRemoved"] = "The API key was removed.",
         [SettingsPrefix + "Configuration.Resources.Restored"] = "The default texts of the plug-in were restored.",
         [MainPrefix + "picture.action.canceled"] = "Canceled.",
-        [MainPrefix + "picture.field.productname"] = "Product",
 
         #endregion
 

@@ -66,8 +66,4 @@ public static class CommonHelper
 public static class MimeTypes
 {
     public const string TextPlain = "text/plain";
-    public const string ImageGif = "image/gif";
-    public const string ImageJpeg = "image/jpeg";
-    public const string ImagePng = "image/png";
-    public const string ImageWebp = "image/webp";
 }

@@ -53,11 +53,8 @@ public class PluginDescriptor
     public string FriendlyName { get; set; }
     public string SystemName { get; set; }
     public string Version { get; set; }
-    public IList<string> SupportedVersions { get; set; } = new List<string>();
-    public string Author { get; set; }
     public int DisplayOrder { get; set; }
     public string FileName { get; set; }
-    public string Description { get; set; }
 
     /// <summary>
     /// Gets or sets the value indicating whether plugin is installed
