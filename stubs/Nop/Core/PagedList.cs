@@ -6,12 +6,8 @@ namespace Nop.Core;
 /// </summary>
 public interface IPagedList<T> : IList<T>
 {
-    int PageIndex { get; }
     int PageSize { get; }
     int TotalCount { get; }
-    int TotalPages { get; }
-    bool HasPreviousPage { get; }
-    bool HasNextPage { get; }
 }
 
 /// <summary>
@@ -22,26 +18,19 @@ public class PagedList<T> : List<T>, IPagedList<T>
     /// <summary>
     /// Ctor
     /// </summary>
-    /// <param name="source">All items, or (when totalCount is given) the items of this page</param>
+    /// <param name="source">The items of this page</param>
     /// <param name="pageIndex">Page index (0-based)</param>
     /// <param name="pageSize">Page size</param>
     /// <param name="totalCount">Total count of all items</param>
-    public PagedList(IList<T> source, int pageIndex, int pageSize, int? totalCount = null)
+    public PagedList(IList<T> source, int pageIndex, int pageSize, int totalCount)
     {
-        pageSize = Math.Max(pageSize, 1);
-        TotalCount = totalCount ?? source.Count;
-        TotalPages = TotalCount / pageSize + (TotalCount % pageSize > 0 ? 1 : 0);
-        PageSize = pageSize;
-        PageIndex = pageIndex;
-        AddRange(totalCount != null ? source : source.Skip(pageIndex * pageSize).Take(pageSize));
+        TotalCount = totalCount;
+        PageSize = Math.Max(pageSize, 1);
+        AddRange(source);
     }
 
-    public int PageIndex { get; }
     public int PageSize { get; }
     public int TotalCount { get; }
-    public int TotalPages { get; }
-    public bool HasPreviousPage => PageIndex > 0;
-    public bool HasNextPage => PageIndex + 1 < TotalPages;
 }
 
 /// <summary>
@@ -60,11 +49,11 @@ public static class AsyncIQueryableExtensions
     /// <summary>
     /// Runs the query into one page
     /// </summary>
-    public static Task<IPagedList<TSource>> ToPagedListAsync<TSource>(this IQueryable<TSource> source, int pageIndex, int pageSize, bool getOnlyTotalCount = false)
+    public static Task<IPagedList<TSource>> ToPagedListAsync<TSource>(this IQueryable<TSource> source, int pageIndex, int pageSize)
     {
         pageSize = Math.Max(pageSize, 1);
         var count = source.Count();
-        var items = getOnlyTotalCount ? new List<TSource>() : source.Skip(pageIndex * pageSize).Take(pageSize).ToList();
+        var items = source.Skip(pageIndex * pageSize).Take(pageSize).ToList();
 
         return Task.FromResult<IPagedList<TSource>>(new PagedList<TSource>(items, pageIndex, pageSize, count));
     }

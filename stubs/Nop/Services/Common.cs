@@ -15,11 +15,6 @@ public interface IGenericAttributeService
     /// Get an attribute of an entity
     /// </summary>
     Task<TPropType> GetAttributeAsync<TPropType>(BaseEntity entity, string key, int storeId = 0, TPropType defaultValue = default);
-
-    /// <summary>
-    /// Save attribute value (an empty value deletes the attribute)
-    /// </summary>
-    Task SaveAttributeAsync<TPropType>(BaseEntity entity, string key, TPropType value, int storeId = 0);
 }
 
 /// <summary>
@@ -45,32 +40,6 @@ public class GenericAttributeService(IRepository<GenericAttribute> genericAttrib
         return Task.FromResult(string.IsNullOrEmpty(attribute?.Value)
             ? defaultValue
             : (TPropType)CommonHelper.FromText(attribute.Value, typeof(TPropType)));
-    }
-
-    public async Task SaveAttributeAsync<TPropType>(BaseEntity entity, string key, TPropType value, int storeId = 0)
-    {
-        ArgumentNullException.ThrowIfNull(entity);
-        var text = CommonHelper.ToText(value);
-        var attribute = Find(entity, key, storeId);
-
-        if (attribute is not null && string.IsNullOrEmpty(text))
-            await _genericAttributeRepository.DeleteAsync(attribute);
-        else if (attribute is not null)
-        {
-            attribute.Value = text;
-            attribute.CreatedOrUpdatedDateUTC = DateTime.UtcNow;
-            await _genericAttributeRepository.UpdateAsync(attribute);
-        }
-        else if (!string.IsNullOrEmpty(text))
-            await _genericAttributeRepository.InsertAsync(new GenericAttribute
-            {
-                EntityId = entity.Id,
-                KeyGroup = entity.GetType().Name,
-                Key = key,
-                Value = text,
-                StoreId = storeId,
-                CreatedOrUpdatedDateUTC = DateTime.UtcNow
-            });
     }
 }
 

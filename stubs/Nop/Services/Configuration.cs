@@ -17,7 +17,7 @@ public static class NopSettingsDefaults
     /// <summary>
     /// Gets a key for caching all settings as a dictionary
     /// </summary>
-    public static CacheKey SettingsAllAsDictionaryCacheKey => new("Nop.setting.all.dictionary.", "Nop.setting.");
+    public static CacheKey SettingsAllAsDictionaryCacheKey => new("Nop.setting.all.dictionary.");
 }
 
 /// <summary>

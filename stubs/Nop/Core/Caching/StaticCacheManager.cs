@@ -9,21 +9,15 @@ namespace Nop.Core.Caching;
 /// </summary>
 public class CacheKey
 {
-    public CacheKey(string key, params string[] prefixes)
+    public CacheKey(string key)
     {
         Key = key;
-        Prefixes = prefixes.ToList();
     }
 
     /// <summary>
     /// Gets or sets a cache key
     /// </summary>
     public string Key { get; protected set; }
-
-    /// <summary>
-    /// Gets or sets prefixes for remove by prefix functionality
-    /// </summary>
-    public List<string> Prefixes { get; protected set; }
 
     /// <summary>
     /// Gets or sets a cache time in minutes
@@ -76,7 +70,7 @@ public class MemoryStaticCacheManager : IStaticCacheManager
         var parameters = cacheKeyParameters.Select(p => p is BaseEntity entity ? entity.Id : p).ToArray();
         var key = parameters.Length == 0 ? cacheKey.Key : string.Format(CultureInfo.InvariantCulture, cacheKey.Key, parameters);
 
-        return new CacheKey(key, cacheKey.Prefixes.ToArray()) { CacheTime = cacheKey.CacheTime };
+        return new CacheKey(key) { CacheTime = cacheKey.CacheTime };
     }
 
     public Task RemoveAsync(CacheKey cacheKey, params object[] cacheKeyParameters)
