@@ -133,7 +133,8 @@ public class PictureService(IRepository<Picture> pictureRepository, INopFileProv
         if (format is null)
             return binary;
 
-        using var bitmap = SKBitmap.Decode(binary);
+        using var codec = SKCodec.Create(new SKMemoryStream(binary));
+        using var bitmap = codec is null ? null : SKBitmap.Decode(codec);
         if (bitmap is null || Math.Max(bitmap.Width, bitmap.Height) <= targetSize)
             return binary;
 
