@@ -226,7 +226,7 @@ public class EnhanceService(
             {
                 Data = bytes,
                 MimeType = mimeType,
-                FileName = $"picture-{pictureId}.{(mimeType == "image/webp" ? "webp" : "jpg")}",
+                FileName = $"picture-{pictureId}.{(mimeType == "image/webp" ? "webp" : mimeType == "image/png" ? "png" : "jpg")}",
                 Width = inspection.Width,
                 Height = inspection.Height,
                 HasTransparency = inspection.HasTransparency
