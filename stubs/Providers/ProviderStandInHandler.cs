@@ -98,7 +98,11 @@ internal record Reply(int Status, JToken Body)
 internal static class StandInImage
 {
     /// <summary>Decodes the bytes (null when they are no image SkiaSharp reads).</summary>
-    public static SKBitmap Decode(byte[] data) => data is { Length: > 0 } ? SKBitmap.Decode(data) : null;
+    public static SKBitmap Decode(byte[] data)
+    {
+        using var codec = data is { Length: > 0 } ? SKCodec.Create(new SKMemoryStream(data)) : null;
+        return codec is null ? null : SKBitmap.Decode(codec);
+    }
 
     /// <summary>The output format named in a request: png or jpeg (null for anything else).</summary>
     public static SKEncodedImageFormat? Format(string name) =>
