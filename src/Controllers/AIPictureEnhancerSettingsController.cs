@@ -28,13 +28,13 @@ namespace MelveVo.Plugin.Misc.AIPictureEnhancer.Controllers
     {
         #region Fields
 
-        private readonly AIPictureEnhancerModelFactory AIPictureEnhancerModelFactory;
-        private readonly ApiKeyProtector ApiKeyProtector;
-        private readonly ZENDATRALogger ZENDATRALogger;
-        private readonly INopFileProvider NopFileProvider;
-        private readonly ISettingService SettingService;
-        private readonly IStaticCacheManager StaticCacheManager;
-        private readonly ProviderFactory ProviderFactory;
+        private readonly AIPictureEnhancerModelFactory _modelFactory;
+        private readonly ApiKeyProtector _apiKeyProtector;
+        private readonly ZENDATRALogger _zendatraLogger;
+        private readonly INopFileProvider _fileProvider;
+        private readonly ISettingService _settingService;
+        private readonly IStaticCacheManager _staticCacheManager;
+        private readonly ProviderFactory _providerFactory;
 
         #endregion
 
@@ -52,13 +52,13 @@ namespace MelveVo.Plugin.Misc.AIPictureEnhancer.Controllers
             ProviderFactory providerFactory,
             TestDataPlugin vsn) : base(localizationService, notificationService, workContext, vsn)
         {
-            AIPictureEnhancerModelFactory = modelFactory;
-            ApiKeyProtector = apiKeyProtector;
-            ZENDATRALogger = zendatraLogger;
-            NopFileProvider = fileProvider;
-            SettingService = settingService;
-            StaticCacheManager = staticCacheManager;
-            ProviderFactory = providerFactory;
+            _modelFactory = modelFactory;
+            _apiKeyProtector = apiKeyProtector;
+            _zendatraLogger = zendatraLogger;
+            _fileProvider = fileProvider;
+            _settingService = settingService;
+            _staticCacheManager = staticCacheManager;
+            _providerFactory = providerFactory;
         }
 
         #endregion
@@ -72,14 +72,14 @@ namespace MelveVo.Plugin.Misc.AIPictureEnhancer.Controllers
 
         private async Task<AIPictureEnhancerSettings> LoadSettingsAsync()
         {
-            return await SettingService.LoadSettingAsync<AIPictureEnhancerSettings>();
+            return await _settingService.LoadSettingAsync<AIPictureEnhancerSettings>();
         }
 
         private async Task SaveSettingsAsync(AIPictureEnhancerSettings settings)
         {
-            await SettingService.SaveSettingAsync(settings);
-            await SettingService.ClearCacheAsync();
-            await StaticCacheManager.RemoveAsync(NopSettingsDefaults.SettingsAllAsDictionaryCacheKey);
+            await _settingService.SaveSettingAsync(settings);
+            await _settingService.ClearCacheAsync();
+            await _staticCacheManager.RemoveAsync(NopSettingsDefaults.SettingsAllAsDictionaryCacheKey);
         }
 
         private static EnhanceProvider? ParseProvider(string value)
@@ -105,11 +105,11 @@ namespace MelveVo.Plugin.Misc.AIPictureEnhancer.Controllers
             settings.CloudflareAccountId = CommonHelper.EnsureMaximumLength(
                 model.CloudflareAccountId?.Trim() ?? string.Empty, 100);
             if (!string.IsNullOrWhiteSpace(model.CloudflareApiToken))
-                settings.CloudflareApiTokenEncrypted = ApiKeyProtector.Encrypt(model.CloudflareApiToken.Trim());
+                settings.CloudflareApiTokenEncrypted = _apiKeyProtector.Encrypt(model.CloudflareApiToken.Trim());
             settings.CloudflareEnhanceDetails = model.CloudflareEnhanceDetails;
 
             if (!string.IsNullOrWhiteSpace(model.ClaidApiKey))
-                settings.ClaidApiKeyEncrypted = ApiKeyProtector.Encrypt(model.ClaidApiKey.Trim());
+                settings.ClaidApiKeyEncrypted = _apiKeyProtector.Encrypt(model.ClaidApiKey.Trim());
             settings.ClaidDecompress = model.ClaidDecompress is "auto" or "medium" or "strong"
                 ? model.ClaidDecompress
                 : "off";
@@ -118,7 +118,7 @@ namespace MelveVo.Plugin.Misc.AIPictureEnhancer.Controllers
             settings.ClaidSharpness = Math.Clamp(model.ClaidSharpness, 0, 100);
 
             if (!string.IsNullOrWhiteSpace(model.TopazApiKey))
-                settings.TopazApiKeyEncrypted = ApiKeyProtector.Encrypt(model.TopazApiKey.Trim());
+                settings.TopazApiKeyEncrypted = _apiKeyProtector.Encrypt(model.TopazApiKey.Trim());
             settings.TopazMethod = Enum.IsDefined(typeof(TopazMethod), model.TopazMethodId)
                 ? (TopazMethod)model.TopazMethodId
                 : TopazMethod.Sharpen;
@@ -134,7 +134,7 @@ namespace MelveVo.Plugin.Misc.AIPictureEnhancer.Controllers
         /// </summary>
         private async Task<IActionResult> PrepareModelOnPostAsync(ConfigurationModel model)
         {
-            var fresh = await AIPictureEnhancerModelFactory.PrepareConfigurationModelAsync(await LoadSettingsAsync());
+            var fresh = await _modelFactory.PrepareConfigurationModelAsync(await LoadSettingsAsync());
             fresh.Enabled = model.Enabled;
             fresh.ProviderId = model.ProviderId;
             fresh.JpegQuality = model.JpegQuality;
@@ -163,7 +163,7 @@ namespace MelveVo.Plugin.Misc.AIPictureEnhancer.Controllers
         [CheckPermission(StandardPermission.Configuration.MANAGE_PLUGINS)]
         public async Task<IActionResult> Configure()
         {
-            var model = await AIPictureEnhancerModelFactory.PrepareConfigurationModelAsync(await LoadSettingsAsync());
+            var model = await _modelFactory.PrepareConfigurationModelAsync(await LoadSettingsAsync());
             await NotifyAboutLicenceAsync();
 
             if (model.CloudflareTokenState == KeyState.Broken || model.ClaidKeyState == KeyState.Broken ||
@@ -213,7 +213,7 @@ namespace MelveVo.Plugin.Misc.AIPictureEnhancer.Controllers
             var provider = ParseProvider((string)Request.Form["testProvider"]) ?? settings.Provider;
 
             using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(60));
-            var result = await ProviderFactory.Get(provider).TestConnectionAsync(settings, timeout.Token);
+            var result = await _providerFactory.Get(provider).TestConnectionAsync(settings, timeout.Token);
 
             if (result.Success)
                 _notificationService.SuccessNotification(result.Message);
@@ -276,16 +276,16 @@ namespace MelveVo.Plugin.Misc.AIPictureEnhancer.Controllers
         [CheckPermission(StandardPermission.Configuration.MANAGE_PLUGINS)]
         public IActionResult ClearLogFile()
         {
-            ZENDATRALogger.ClearLogFile();
+            _zendatraLogger.ClearLogFile();
             return RedirectToConfigure();
         }
 
         [CheckPermission(StandardPermission.Configuration.MANAGE_PLUGINS)]
         public async Task<IActionResult> GetLogFile()
         {
-            var result = await ZENDATRALogger.ReadAllBytesAsync();
+            var result = await _zendatraLogger.ReadAllBytesAsync();
             if (result is not null)
-                return File(result, MimeTypes.TextPlain, NopFileProvider.GetFileName(ZENDATRALogger.GetLogFilePath()));
+                return File(result, MimeTypes.TextPlain, _fileProvider.GetFileName(_zendatraLogger.GetLogFilePath()));
 
             return RedirectToConfigure();
         }

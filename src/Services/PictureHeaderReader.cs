@@ -14,10 +14,10 @@ public class PictureHeaderReader
 
     private static readonly CacheKey PictureKeyWithHeader = new("Nop.picture.header.{0}") { CacheTime = 10 };
 
-    private readonly INopFileProvider fileProvider;
-    private readonly IPictureService pictureService;
-    private readonly IStaticCacheManager staticCacheManager;
-    private readonly MediaSettings mediaSettings;
+    private readonly INopFileProvider _fileProvider;
+    private readonly IPictureService _pictureService;
+    private readonly IStaticCacheManager _staticCacheManager;
+    private readonly MediaSettings _mediaSettings;
 
     #endregion
 
@@ -28,10 +28,10 @@ public class PictureHeaderReader
         IStaticCacheManager staticCacheManager,
         MediaSettings mediaSettings)
     {
-        this.fileProvider = fileProvider;
-        this.pictureService = pictureService;
-        this.staticCacheManager = staticCacheManager;
-        this.mediaSettings = mediaSettings;
+        _fileProvider = fileProvider;
+        _pictureService = pictureService;
+        _staticCacheManager = staticCacheManager;
+        _mediaSettings = mediaSettings;
     }
 
     #endregion
@@ -56,18 +56,18 @@ public class PictureHeaderReader
         if (await TryGetFromFileAsync(picture) is { } info)
             return info;
 
-        var binary = await pictureService.LoadPictureBinaryAsync(picture);
+        var binary = await _pictureService.LoadPictureBinaryAsync(picture);
         return BuildInfo(binary, binary?.Length ?? 0);
     }
 
     private async Task<PictureHeaderInfo> TryGetFromFileAsync(Picture picture)
     {
-        if (await pictureService.IsStoreInDbAsync())
+        if (await _pictureService.IsStoreInDbAsync())
             return null;
 
-        var currentFileExtension = await pictureService.GetFileExtensionFromMimeTypeAsync(picture.MimeType);
-        var filePath = fileProvider.Combine(
-            [fileProvider.GetLocalImagesPath(mediaSettings), $"{picture.Id:0000000}_0.{currentFileExtension}"]);
+        var currentFileExtension = await _pictureService.GetFileExtensionFromMimeTypeAsync(picture.MimeType);
+        var filePath = _fileProvider.Combine(
+            [_fileProvider.GetLocalImagesPath(_mediaSettings), $"{picture.Id:0000000}_0.{currentFileExtension}"]);
 
         var fileInfo = new FileInfo(filePath);
         if (!fileInfo.Exists || fileInfo.Length == 0)
@@ -96,8 +96,8 @@ public class PictureHeaderReader
 
         try
         {
-            return await staticCacheManager.GetAsync(
-                       staticCacheManager.PrepareKey(PictureKeyWithHeader, picture.Id),
+            return await _staticCacheManager.GetAsync(
+                       _staticCacheManager.PrepareKey(PictureKeyWithHeader, picture.Id),
                        async () => await LoadFromDbAsync(picture))
                    ?? new PictureHeaderInfo();
         }
@@ -108,6 +108,6 @@ public class PictureHeaderReader
     }
 
     public async Task RemoveAsync(int pictureId)
-        => await staticCacheManager.RemoveAsync(PictureKeyWithHeader, pictureId);
+        => await _staticCacheManager.RemoveAsync(PictureKeyWithHeader, pictureId);
     #endregion
 }
