@@ -55,7 +55,7 @@ public class AIPictureEnhancerPlugin(
             TopazModel = string.Empty,
             showDebugInfo = false,
             SerialNumber = string.Empty,
-            Version = 100
+            Version = PluginLog.ReleaseVersion
         };
     }
 

@@ -163,7 +163,7 @@ public abstract class BaseEnhancementProvider : IPictureEnhancementProvider
 
         // No provider reply legitimately approaches this, and it bounds what HttpClient will buffer
         // below -- without it, ReadAsStringAsync could be handed an arbitrarily large response.
-        client.MaxResponseContentBufferSize = 209715200L;
+        client.MaxResponseContentBufferSize = AIPictureEnhancerDefaults.MaxApiResponseBytes;
 
         request.Headers.UserAgent.ParseAdd(AIPictureEnhancerDefaults.UserAgent);
 
@@ -224,7 +224,7 @@ public abstract class BaseEnhancementProvider : IPictureEnhancementProvider
         // Refused before decoding runs, not after: that allocates the full decoded image. The decoded
         // size is at most 3/4 of the text's length, so this needs nothing but the length of what is
         // already in the string.
-        if (payload.Length / 4L * 3L > 157286400L)
+        if (payload.Length / 4L * 3L > AIPictureEnhancerDefaults.MaxDownloadBytes)
             throw new ProviderCallException(Name + " returned an image larger than 150 MB.");
 
         var bytes = new byte[(payload.Length * 3 + 3) / 4];
@@ -279,7 +279,7 @@ public abstract class BaseEnhancementProvider : IPictureEnhancementProvider
                 {
                     var location = response.Headers.Location;
 
-                    if (location is null || redirects >= 3)
+                    if (location is null || redirects >= AIPictureEnhancerDefaults.MaxDownloadRedirects)
                         throw new ProviderCallException(Name + " returned too many redirects for the image URL.", statusCode);
 
                     url = (location.IsAbsoluteUri ? location : new Uri(uri!, location)).AbsoluteUri;
@@ -295,7 +295,7 @@ public abstract class BaseEnhancementProvider : IPictureEnhancementProvider
                 // Checked before the bytes are read at all, not after buffering them whole.
                 var declared = response.Content.Headers.ContentLength;
 
-                if (declared.HasValue && declared.Value > 157286400L)
+                if (declared.HasValue && declared.Value > AIPictureEnhancerDefaults.MaxDownloadBytes)
                     throw new ProviderCallException($"{Name}: downloading the enhanced image failed (the response was too large: {declared} bytes).");
 
                 // Streamed, and stopped the instant the cap is passed, rather than buffered in full -- a
@@ -309,7 +309,7 @@ public abstract class BaseEnhancementProvider : IPictureEnhancementProvider
 
                 while ((read = await stream.ReadAsync(buffer, cancellationToken)) > 0)
                 {
-                    if (memory.Length + read > 157286400L)
+                    if (memory.Length + read > AIPictureEnhancerDefaults.MaxDownloadBytes)
                         throw new ProviderCallException(Name + " returned an image URL with too much data.");
 
                     memory.Write(buffer, 0, read);

@@ -2,6 +2,7 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using MelveVo.Plugin.Misc.AIPictureEnhancer.Api;
+using MelveVo.Plugin.Misc.AIPictureEnhancer.Api.Claid;
 using MelveVo.Plugin.Misc.AIPictureEnhancer.Domain;
 using MelveVo.Plugin.Misc.AIPictureEnhancer.Factories;
 using MelveVo.Plugin.Misc.AIPictureEnhancer.Infrastructure;
@@ -110,9 +111,9 @@ namespace MelveVo.Plugin.Misc.AIPictureEnhancer.Controllers
 
             if (!string.IsNullOrWhiteSpace(model.ClaidApiKey))
                 settings.ClaidApiKeyEncrypted = _apiKeyProtector.Encrypt(model.ClaidApiKey.Trim());
-            settings.ClaidDecompress = model.ClaidDecompress is "auto" or "medium" or "strong"
+            settings.ClaidDecompress = model.ClaidDecompress is ClaidProvider.DecompressAuto or ClaidProvider.DecompressNormal or ClaidProvider.DecompressStrong
                 ? model.ClaidDecompress
-                : "off";
+                : ClaidProvider.DecompressNone;
             settings.ClaidPolish = model.ClaidPolish;
             settings.ClaidHdr = Math.Clamp(model.ClaidHdr, 0, 100);
             settings.ClaidSharpness = Math.Clamp(model.ClaidSharpness, 0, 100);

@@ -121,7 +121,7 @@ public class AIPictureEnhancerModelFactory
     public virtual async Task<PictureListModel> PreparePictureListModelAsync(PictureSearchModel searchModel)
     {
         ArgumentNullException.ThrowIfNull(searchModel);
-        searchModel.Length = Math.Clamp(searchModel.Length, 1, 500);
+        searchModel.Length = Math.Clamp(searchModel.Length, 1, AIPictureEnhancerDefaults.MaxGridPageSize);
         searchModel.Start = Math.Max(searchModel.Start, 0);
         var previews = _fileStore.GetPreviews();
         var backups = _fileStore.GetBackups();
@@ -230,10 +230,10 @@ public class AIPictureEnhancerModelFactory
         {
             var ids = await GetFileCoupledPictureIdsAsync(searchModel, previewIds, backupIds);
 
-            return ids.Take(10000).ToList();
+            return ids.Take(AIPictureEnhancerDefaults.MaxPicturesPerRun).ToList();
         }
 
-        return await FilterByStatus(searchModel, previewIds, backupIds, true).Select(picture => picture.Id).Take(10000).ToListAsync();
+        return await FilterByStatus(searchModel, previewIds, backupIds, true).Select(picture => picture.Id).Take(AIPictureEnhancerDefaults.MaxPicturesPerRun).ToListAsync();
     }
 
     private async Task<IList<int>> GetFileCoupledPictureIdsAsync(PictureSearchModel searchModel, ICollection<int> previewIds, ICollection<int> backupIds)
@@ -252,9 +252,9 @@ public class AIPictureEnhancerModelFactory
 
         return status switch
         {
-            EnhanceStatus.WaitingForApproval => previewIds.Count > 2000,
-            EnhanceStatus.Enhanced => backupIds.Count > 2000,
-            EnhanceStatus.NotEnhanced => previewIds.Count + backupIds.Count > 2000,
+            EnhanceStatus.WaitingForApproval => previewIds.Count > AIPictureEnhancerDefaults.MaxIdsInQuery,
+            EnhanceStatus.Enhanced => backupIds.Count > AIPictureEnhancerDefaults.MaxIdsInQuery,
+            EnhanceStatus.NotEnhanced => previewIds.Count + backupIds.Count > AIPictureEnhancerDefaults.MaxIdsInQuery,
             _ => false
         };
     }

@@ -70,9 +70,9 @@ public class ApiKeyProtector
     {
         if (string.IsNullOrEmpty(cipherText))
         {
-            return 0;
+            return KeyState.NotSet;
         }
 
-        return TryDecrypt(cipherText, out _) ? 1 : 2;
+        return TryDecrypt(cipherText, out _) ? KeyState.Readable : KeyState.Broken;
     }
 }

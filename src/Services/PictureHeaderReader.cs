@@ -10,9 +10,9 @@ public class PictureHeaderReader
 {
     #region Fields
 
-    private const int RawProbeChunkBytes = 524288;
+    private const int RawProbeChunkBytes = AIPictureEnhancerDefaults.HeaderReadBytes;
 
-    private static readonly CacheKey PictureKeyWithHeader = new("Nop.picture.header.{0}") { CacheTime = 10 };
+    private static readonly CacheKey PictureKeyWithHeader = new("Nop.picture.header.{0}") { CacheTime = AIPictureEnhancerDefaults.HeaderCacheMinutes };
 
     private readonly INopFileProvider _fileProvider;
     private readonly IPictureService _pictureService;

@@ -306,9 +306,9 @@ public class SkiaImageService : ISkiaImageService
         byte[] encoded;
         try
         {
-            using (SKBitmap enhanced = SkiaImageService.DecodeUpright(result, Math.Max(maxMegapixels, 64) + 6))
+            using (SKBitmap enhanced = SkiaImageService.DecodeUpright(result, Math.Max(maxMegapixels, AIPictureEnhancerDefaults.MaxUpscaleTargetMegapixels) + AIPictureEnhancerDefaults.ResultMegapixelsTolerance))
             {
-                if (Math.Abs((double)enhanced.Width * (double)height - (double)enhanced.Height * (double)width) / ((double)enhanced.Height * (double)width) * 100 > 2)
+                if (Math.Abs((double)enhanced.Width * (double)height - (double)enhanced.Height * (double)width) / ((double)enhanced.Height * (double)width) * 100 > AIPictureEnhancerDefaults.MaxAspectDifferencePercent)
                 {
                     error = $"The aspect ratio of the image was {enhanced.Width}:{enhanced.Height}. Please try again with other settings or disable cropping for this format in the plugin settings.";
                     return null;

@@ -39,7 +39,7 @@ public class ClaidProvider : BaseEnhancementProvider
 
     private static bool HasDecompress(AIPictureEnhancerSettings settings) =>
         !string.IsNullOrEmpty(settings.ClaidDecompress)
-        && !settings.ClaidDecompress.Equals("off", StringComparison.OrdinalIgnoreCase);
+        && !settings.ClaidDecompress.Equals(DecompressNone, StringComparison.OrdinalIgnoreCase);
 
     /// <summary>
     /// Builds the Claid operations from the settings. Empty groups are left out.

@@ -13,7 +13,7 @@ public class CloudflareProvider : BaseEnhancementProvider
 {
     private const string BaseUrl = "https://api.cloudflare.com/client/v4";
     private const string ModelPath = "pruna/p-image-upscale";
-    private const int MaxMegapixels = 64;
+    private const int MaxMegapixels = AIPictureEnhancerDefaults.MaxUpscaleTargetMegapixels;
 
     public CloudflareProvider(ApiKeyProtector apiKeyProtector, ZENDATRALogger fnsLogger, IHttpClientFactory httpClientFactory)
         : base(apiKeyProtector, fnsLogger, httpClientFactory)
