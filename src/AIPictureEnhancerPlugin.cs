@@ -140,11 +140,11 @@ public class AIPictureEnhancerPlugin(
     {
         var settingsService = EngineContext.Current.Resolve<ISettingService>();
         var settings = await settingsService.LoadSettingAsync<AIPictureEnhancerSettings>();
-        var aRelease = settings.Version < PluginLog.ReleaseVersion;
+        var isNewRelease = settings.Version < PluginLog.ReleaseVersion;
 
-        await InstallLocaleResources.UpdateAsync(aRelease);
+        await InstallLocaleResources.UpdateAsync(isNewRelease);
 
-        if (aRelease)
+        if (isNewRelease)
         {
             settings.Version = PluginLog.ReleaseVersion;
             await settingsService.SaveSettingAsync(settings, x => x.Version);

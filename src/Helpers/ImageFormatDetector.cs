@@ -148,7 +148,7 @@ public static class ImageFormatDetector
         return (data[offset] << 24) | (data[offset + 1] << 16) | (data[offset + 2] << 8) | data[offset + 3];
     }
 
-    private static int ReadUInt32LittleEndian(byte[] data, int offset)
+    private static int ReadUInt24LittleEndian(byte[] data, int offset)
     {
         return data[offset] | (data[offset + 1] << 8) | (data[offset + 2] << 16);
     }
@@ -279,8 +279,8 @@ public static class ImageFormatDetector
             result.IsAnimated = (flags & 0x02) != 0;
 
             // Canvas width minus one is stored as 24-bit little-endian at offset 24, same for height.
-            result.Width = ReadUInt32LittleEndian(data, 24) + 1;
-            result.Height = ReadUInt32LittleEndian(data, 27) + 1;
+            result.Width = ReadUInt24LittleEndian(data, 24) + 1;
+            result.Height = ReadUInt24LittleEndian(data, 27) + 1;
             return;
         }
 

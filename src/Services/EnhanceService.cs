@@ -248,15 +248,15 @@ public class EnhanceService(
                 string errorMessage = $"Picture {pictureId}: {result.Message}";
                 await LogDebugAsync(settings, errorMessage);
 
-                return new EnhanceResult { Message = $"Picture {pictureId}: {result.Message}" };
+                return new EnhanceResult { Message = errorMessage };
             }
 
-            int webpQuality = inspection.Format == ImageFormat.Webp ? settings.WebpQuality : settings.JpegQuality;
+            int quality = inspection.Format == ImageFormat.Webp ? settings.WebpQuality : settings.JpegQuality;
             byte[]? final = _skiaImageService.FinishResult(
                 result.Data,
                 original,
                 inspection,
-                webpQuality,
+                quality,
                 settings.MaxMegapixels,
                 out string? error);
 
