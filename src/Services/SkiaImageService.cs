@@ -17,40 +17,35 @@ public class SkiaImageService : ISkiaImageService
             return false;
         }
 
-        return maxMegapixels <= 0 || (long)width * (long)height <= maxMegapixels * 1000000L;
+        return maxMegapixels <= 0 || (long)width * height <= maxMegapixels * 1000000L;
     }
 
     private static bool SwapsDimensions(SKEncodedOrigin origin)
     {
-        return (origin == SKEncodedOrigin.RightTop || origin == SKEncodedOrigin.RightBottom || origin == SKEncodedOrigin.LeftBottom ? true : origin == SKEncodedOrigin.LeftTop);
+        return origin == SKEncodedOrigin.RightTop || origin == SKEncodedOrigin.RightBottom || origin == SKEncodedOrigin.LeftBottom || origin == SKEncodedOrigin.LeftTop;
     }
 
     private static SKEncodedImageFormat ToSkiaFormat(ImageFormat imageFormat)
     {
-        SKEncodedImageFormat encodedFormat;
         switch (imageFormat)
         {
             case ImageFormat.Jpeg:
                 {
-                    encodedFormat = SKEncodedImageFormat.Jpeg;
-                    break;
+                    return SKEncodedImageFormat.Jpeg;
                 }
             case ImageFormat.Png:
                 {
-                    encodedFormat = SKEncodedImageFormat.Png;
-                    break;
+                    return SKEncodedImageFormat.Png;
                 }
             case ImageFormat.Webp:
                 {
-                    encodedFormat = SKEncodedImageFormat.Webp;
-                    break;
+                    return SKEncodedImageFormat.Webp;
                 }
             default:
                 {
                     throw new NotSupportedException($"Output format {imageFormat} is not supported. To be able to use an AI generated alpha mask, the processed image has to be decoded after its source format. JPEG is the only format processed by the AI upscaler that doesn't support an alpha mask and therefore can't be decoded as such and must be encoded to a format that supports it.");
                 }
         }
-        return encodedFormat;
     }
 
     private static SKBitmap ApplyOrientation(SKBitmap source, SKEncodedOrigin origin)
@@ -61,7 +56,7 @@ public class SkiaImageService : ISkiaImageService
         }
         int width = source.Width;
         int height = source.Height;
-        bool swap = SkiaImageService.SwapsDimensions(origin);
+        bool swap = SwapsDimensions(origin);
         SKBitmap oriented = new(new SKImageInfo((swap ? height : width), (swap ? width : height), source.ColorType, source.AlphaType, source.ColorSpace));
         using SKCanvas canvas = new(oriented);
         canvas.Clear(SKColors.Transparent);
@@ -121,7 +116,7 @@ public class SkiaImageService : ISkiaImageService
         using SKData skData = SKData.CreateCopy(data);
         using SKCodec codec = SKCodec.Create(skData) ?? throw new InvalidOperationException("The image format could not be recognized.");
         SKImageInfo info = codec.Info;
-        if (!SkiaImageService.IsWithinMegapixelLimit(info.Width, info.Height, maxMegapixels))
+        if (!IsWithinMegapixelLimit(info.Width, info.Height, maxMegapixels))
         {
             throw new InvalidOperationException($"The image is larger than the {maxMegapixels} MP restriction of the webservice.");
         }
@@ -251,12 +246,12 @@ public class SkiaImageService : ISkiaImageService
                     SKImageInfo info = codec.Info;
                     SKEncodedOrigin encodedOrigin = codec.EncodedOrigin;
                     imageInspection.Orientation = (int)encodedOrigin >= 1 && (int)encodedOrigin <= 8 ? (int)encodedOrigin : 1;
-                    imageInspection.Width = SkiaImageService.SwapsDimensions(encodedOrigin) ? info.Height : info.Width;
-                    imageInspection.Height = SkiaImageService.SwapsDimensions(encodedOrigin) ? info.Width : info.Height;
+                    imageInspection.Width = SwapsDimensions(encodedOrigin) ? info.Height : info.Width;
+                    imageInspection.Height = SwapsDimensions(encodedOrigin) ? info.Width : info.Height;
                     imageInspection.IsAnimated |= codec.FrameCount > 1;
                     imageInspection.HasAlphaChannel |= info.AlphaType != SKAlphaType.Opaque && imageInspection.Format != ImageFormat.Jpeg;
                     imageInspection.CanRead = true;
-                    if (imageInspection.HasAlphaChannel && !imageInspection.IsAnimated && SkiaImageService.IsWithinMegapixelLimit(info.Width, info.Height, maxMegapixels))
+                    if (imageInspection.HasAlphaChannel && !imageInspection.IsAnimated && IsWithinMegapixelLimit(info.Width, info.Height, maxMegapixels))
                     {
                         SKImageInfo decodeInfo = new(info.Width, info.Height, SKColorType.Rgba8888, SKAlphaType.Premul);
                         SKBitmap bitmap = SKBitmap.Decode(codec, decodeInfo);
@@ -264,7 +259,7 @@ public class SkiaImageService : ISkiaImageService
                         {
                             try
                             {
-                                imageInspection.HasTransparency = SkiaImageService.HasTransparentPixels(bitmap);
+                                imageInspection.HasTransparency = HasTransparentPixels(bitmap);
                             }
                             finally
                             {
@@ -290,11 +285,11 @@ public class SkiaImageService : ISkiaImageService
 
     public byte[] EncodeUpright(byte[] data, int maxMegapixels, out string mimeType)
     {
-        using (SKBitmap bitmap = SkiaImageService.DecodeUpright(data, maxMegapixels))
+        using (SKBitmap bitmap = DecodeUpright(data, maxMegapixels))
         {
-            bool hasTransparency = SkiaImageService.HasTransparentPixels(bitmap);
+            bool hasTransparency = HasTransparentPixels(bitmap);
             mimeType = (hasTransparency ? "image/png" : "image/jpeg");
-            return SkiaImageService.Encode(bitmap, (hasTransparency ? SKEncodedImageFormat.Png : SKEncodedImageFormat.Jpeg), 95);
+            return Encode(bitmap, (hasTransparency ? SKEncodedImageFormat.Png : SKEncodedImageFormat.Jpeg), 95);
         }
     }
 
@@ -303,31 +298,30 @@ public class SkiaImageService : ISkiaImageService
         error = null;
         int width = originalInspection.Width;
         int height = originalInspection.Height;
-        byte[] encoded;
         try
         {
-            using (SKBitmap enhanced = SkiaImageService.DecodeUpright(result, Math.Max(maxMegapixels, AIPictureEnhancerDefaults.MaxUpscaleTargetMegapixels) + AIPictureEnhancerDefaults.ResultMegapixelsTolerance))
+            using (SKBitmap enhanced = DecodeUpright(result, Math.Max(maxMegapixels, AIPictureEnhancerDefaults.MaxUpscaleTargetMegapixels) + AIPictureEnhancerDefaults.ResultMegapixelsTolerance))
             {
-                if (Math.Abs((double)enhanced.Width * (double)height - (double)enhanced.Height * (double)width) / ((double)enhanced.Height * (double)width) * 100 > AIPictureEnhancerDefaults.MaxAspectDifferencePercent)
+                if (Math.Abs((double)enhanced.Width * height - (double)enhanced.Height * width) / ((double)enhanced.Height * width) * 100 > AIPictureEnhancerDefaults.MaxAspectDifferencePercent)
                 {
                     error = $"The aspect ratio of the image was {enhanced.Width}:{enhanced.Height}. Please try again with other settings or disable cropping for this format in the plugin settings.";
                     return null;
                 }
                 bool hasTransparency = originalInspection.HasTransparency;
-                SKBitmap resized = SkiaImageService.ResizeTo(enhanced, width, height, (hasTransparency ? SKAlphaType.Premul : SKAlphaType.Opaque));
+                SKBitmap resized = ResizeTo(enhanced, width, height, (hasTransparency ? SKAlphaType.Premul : SKAlphaType.Opaque));
                 try
                 {
                     if (hasTransparency)
                     {
-                        using SKBitmap originalBitmap = SkiaImageService.DecodeUpright(original, maxMegapixels);
+                        using SKBitmap originalBitmap = DecodeUpright(original, maxMegapixels);
                         if (originalBitmap.Width != width || originalBitmap.Height != height)
                         {
                             error = "The downloaded alpha mask had a different resolution than the one of the original picture";
                             return null;
                         }
-                        SkiaImageService.ApplyAlphaMask(resized, originalBitmap);
+                        ApplyAlphaMask(resized, originalBitmap);
                     }
-                    encoded = SkiaImageService.Encode(resized, ToSkiaFormat(originalInspection.Format), (originalInspection.Format == ImageFormat.Png ? 100 : quality));
+                    return Encode(resized, ToSkiaFormat(originalInspection.Format), (originalInspection.Format == ImageFormat.Png ? 100 : quality));
                 }
                 finally
                 {
@@ -343,12 +337,10 @@ public class SkiaImageService : ISkiaImageService
             error = $"The enhanced image could not be processed: {exception.Message}";
             return null;
         }
-        return encoded;
     }
 
     public byte[] CreateTestPicture()
     {
-        byte[] picture;
         using (SKBitmap bitmap = new(new SKImageInfo(64, 64, SKColorType.Rgba8888, SKAlphaType.Opaque)))
         {
             using (SKCanvas canvas = new(bitmap))
@@ -361,8 +353,7 @@ public class SkiaImageService : ISkiaImageService
                 };
                 canvas.DrawCircle(32f, 32f, 20f, paint);
             }
-            picture = SkiaImageService.Encode(bitmap, SKEncodedImageFormat.Png, 100);
+            return Encode(bitmap, SKEncodedImageFormat.Png, 100);
         }
-        return picture;
     }
 }
